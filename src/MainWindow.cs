@@ -489,6 +489,11 @@ namespace BriroFen
         private void GetControllers()
         {
             ControllerCollection.Add(new ControllerLeap());
+            // one joystick controller for each stick winmm reads, numbered from 1 for display
+            var iJoys = 0;
+            for (var i = 0; i < ControllerJoy.joyGetNumDevs(); i++)
+                if (ControllerJoy.IsConnected(i))
+                    ControllerCollection.Add(new ControllerJoy(++iJoys) { iJoyId = i });
         }
 
         private void FillRules()
