@@ -973,7 +973,7 @@ namespace BriroFen
         {
             var rs = (RuleSpec) ((FrameworkElement) sender).DataContext;
             // The copy is inserted right after the original.
-            AddRuleFromJSON(new JObject(rs.JSON), RuleSpecCollection.IndexOf(rs) + 1);
+            AddRuleFromJSON(JObject.Parse(rs.JSON), RuleSpecCollection.IndexOf(rs) + 1);
             foreach (var r in RuleSpecCollection) r.unsubscribeMotion();
             foreach (var r in RuleSpecCollection) r.subscribeMotion();
         }
