@@ -47,11 +47,11 @@ namespace BriroFen
         {
             mMoves = new Controller.Move[]
             {
-                new Controller.Move() { mMotion = Controller.Motions.mLeftRight, sDesc = "Move Left/Right", sImagePath = "/images/leap-LR.png", sHint = "" },
-                new Controller.Move() { mMotion = Controller.Motions.mUpDown, sDesc = "Move Up/Down", sImagePath = "/images/leap-UD.png", sHint = "" },
-                new Controller.Move() { mMotion = Controller.Motions.mForwardBack, sDesc = "Move Fore/Back", sImagePath = "/images/leap-NF.png", sHint = "" },
-                new Controller.Move() { mMotion = Controller.Motions.mTwistLeftRight, sDesc = "Twist Left/Right", sImagePath = "/images/leap-twistLR.png", sHint = "" },
-                new Controller.Move() { mMotion = Controller.Motions.mSpeed, sDesc = "Speed", sImagePath = "/images/leap-speed.png", sHint = "" },
+                new Controller.Move() { mMotion = Controller.Motions.mLeftRight, sDesc = "Move Left/Right" },
+                new Controller.Move() { mMotion = Controller.Motions.mUpDown, sDesc = "Move Up/Down" },
+                new Controller.Move() { mMotion = Controller.Motions.mForwardBack, sDesc = "Move Fore/Back" },
+                new Controller.Move() { mMotion = Controller.Motions.mTwistLeftRight, sDesc = "Twist Left/Right" },
+                new Controller.Move() { mMotion = Controller.Motions.mSpeed, sDesc = "Speed" },
             };
             sName = "Leap Motion";
             sImagePath = @"/images/leap.png";
