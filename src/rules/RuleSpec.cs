@@ -331,7 +331,7 @@ namespace BriroFen.rules
                 return;
             double dHand = ms.fValue[(int)pvtMove.mMotion];
             bool bMet = EvaluateConditions(ms);
-            // 2. the first first-match-only rule whose conditions are met takes the frame
+            // first match only: the first such rule whose conditions are met takes the frame
             if (bFirstMatchOnly && bMet)
             {
                 if (msFirstMatchFrame == ms)
@@ -340,7 +340,7 @@ namespace BriroFen.rules
                     msFirstMatchFrame = ms;
             }
 
-            // 1. hold or rest; holding sends nothing
+            // hold or rest; holding sends nothing
             bool bMuted = bMute || bGlobalMute || (bOnlySolos && !bSolo);
             bool bRest = false;
             if (!ms.bHand || bMuted || !bMet)
@@ -356,7 +356,7 @@ namespace BriroFen.rules
                     dHand = Math.Min(Math.Max(dHand, dMotionRangeMin), dMotionRangeMax);
             }
 
-            // 3. rest, pickup and resume
+            // rest, pickup and resume
             if (bRest)
             {
                 bResting = true;
@@ -386,7 +386,7 @@ namespace BriroFen.rules
                     bResuming = false;
             }
 
-            // 4. map through range, invert, curve and send range
+            // map through the motion range, invert, curve and send range
             double dShare = dMotionRangeMax > dMotionRangeMin ? (dMotion - dMotionRangeMin) / (dMotionRangeMax - dMotionRangeMin) : 0;
             dShare = Math.Min(Math.Max(dShare, 0), 1);
             if (bRangeInvert ^ (bRangeInvertOnOtherHand && bLastOtherHand))
@@ -398,7 +398,7 @@ namespace BriroFen.rules
             SendArticulation();
         }
 
-        // 5. and 6. send when the whole-number value changes
+        // sends when the whole-number value changes
         private void SendValue()
         {
             if (miMidiInterface == null)
@@ -483,7 +483,7 @@ namespace BriroFen.rules
             miMidiInterface?.outNoteOnOrOff((byte)(iMidiChannel - 1), (byte)iNote, iVelocity, bOn);
         }
 
-        // 7. the value's zone picks an articulation, sent once on entering it
+        // the value's zone picks an articulation, sent once on entering it
         private void SendArticulation()
         {
             int iCount = RuleArticulationCollection.Count;
