@@ -13,9 +13,7 @@ namespace BriroFen
 
         public enum MidiError
         {
-            MMSYSERR_NOERROR = 0,
-            MMSYSERR_BADDEVICEID = 2,
-            MMSYSERR_INVALHANDLE = 5
+            MMSYSERR_NOERROR = 0
         }
 
         /// <summary>
