@@ -510,11 +510,6 @@ namespace BriroFen.rules
                 miMidiInterface.outCC(bChannel, (byte)ra.iCCorKeyNum, iValue, false);
         }
 
-        public override string ToString()
-        {
-            return sRuleName;
-        }
-
         /// <summary>
         /// Every setting under the keys MainWindow reads back, so loading a rule and writing it
         /// again gives the same text.
