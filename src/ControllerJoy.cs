@@ -44,7 +44,12 @@ namespace BriroFen
         /// </summary>
         public static bool IsConnected(int iJoyId)
         {
-            JoyInfoEx ji = new JoyInfoEx { dwSize = (uint)Marshal.SizeOf(typeof(JoyInfoEx)), dwFlags = JOY_RETURNALL };
+            return ReadStick(iJoyId, out JoyInfoEx ji);
+        }
+
+        private static bool ReadStick(int iJoyId, out JoyInfoEx ji)
+        {
+            ji = new JoyInfoEx { dwSize = (uint)Marshal.SizeOf(typeof(JoyInfoEx)), dwFlags = JOY_RETURNALL };
             return joyGetPosEx((uint)iJoyId, ref ji) == 0;
         }
 
@@ -54,8 +59,7 @@ namespace BriroFen
         /// </summary>
         private void Poll(object oState)
         {
-            JoyInfoEx ji = new JoyInfoEx { dwSize = (uint)Marshal.SizeOf(typeof(JoyInfoEx)), dwFlags = JOY_RETURNALL };
-            if (joyGetPosEx((uint)iJoyId, ref ji) != 0)
+            if (!ReadStick(iJoyId, out JoyInfoEx ji))
                 return;
             MotionState ms = new MotionState { fFrameRate = 1000f / iPollMs, bHand = true, lFrame = Interlocked.Increment(ref lPolls) };
             ms.fValue[(int)Motions.mLeftRight] = ji.dwXpos / 65535f;

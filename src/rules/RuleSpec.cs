@@ -204,10 +204,8 @@ namespace BriroFen.rules
             get { return pvtMidiInInterface; }
             set
             {
-                bool bWasListening = miListening != null;
-                SubscribeNotes(false);
                 pvtMidiInInterface = value;
-                if (bWasListening)
+                if (miListening != null)
                     SubscribeNotes(true);
                 NotifyPropertyChanged();
             }
