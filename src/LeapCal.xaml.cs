@@ -156,8 +156,8 @@ namespace BriroFen
 		}
 
 		/// <summary>
-		/// Only the display and the fMin/fMax fields change here. mrWorkSpaceConfig picks up these
-		/// values the next time Get_Current_Space runs.
+		/// The display, the fMin/fMax fields and the shown space in mrWorkSpaceConfig take the
+		/// defaults, so Done saves them and Cancel discards them.
 		/// </summary>
 		private void SetToDefaults()
 		{
@@ -184,6 +184,7 @@ namespace BriroFen
 			fMinY = cLeap.mrDefaultRange.fMin[1];
 			fMaxZ = cLeap.mrDefaultRange.fMax[2];
 			fMinZ = cLeap.mrDefaultRange.fMin[2];
+			Get_Current_Space();
 
 			slPalm.Value = 5;
 			slThumb.Value = 0;
@@ -300,7 +301,7 @@ namespace BriroFen
 				// if we didn't get a range read, then just reset back to previous
 				if (!bFirstLearningRead)
 				{
-					mrWorkSpaceConfig[iCurrentWorkingSpace].CopyFrom(cLeap.mrWorkingSpace[cLeap.iCurrentWorkingSpace]);
+					mrWorkSpaceConfig[iCurrentWorkingSpace].CopyFrom(cLeap.mrWorkingSpace[iCurrentWorkingSpace]);
 					RefreshCalibrationDisplay();
 				}
 				else
@@ -313,7 +314,7 @@ namespace BriroFen
 		/// </summary>
 		private void Reset_Click(object sender, RoutedEventArgs e)
 		{
-			mrWorkSpaceConfig[iCurrentWorkingSpace].CopyFrom(cLeap.mrWorkingSpace[cLeap.iCurrentWorkingSpace]);
+			mrWorkSpaceConfig[iCurrentWorkingSpace].CopyFrom(cLeap.mrWorkingSpace[iCurrentWorkingSpace]);
 			RefreshCalibrationDisplay();
 		}
 
@@ -471,7 +472,7 @@ namespace BriroFen
 				butLearn.IsChecked = false;
 				bLearning = false;
 				if (!bFirstLearningRead)
-					mrWorkSpaceConfig[iCurrentWorkingSpace].CopyFrom(cLeap.mrWorkingSpace[cLeap.iCurrentWorkingSpace]);
+					mrWorkSpaceConfig[iCurrentWorkingSpace].CopyFrom(cLeap.mrWorkingSpace[iCurrentWorkingSpace]);
 			}
 
 			// before changing working space, save current

@@ -1,7 +1,7 @@
 // Stand-in for the ListView drag-and-drop manager that BriroFen's windows use, which no package
 // registry here serves: the two constructors and the ListView property they call. Dragging a row
 // and dropping it on another moves it there in the bound ObservableCollection; setting ListView to
-// null detaches the manager until a list is set again.
+// null detaches the manager until a list is set again; setting the list it holds changes nothing.
 using System;
 using System.Collections.ObjectModel;
 using System.Windows;
@@ -33,6 +33,8 @@ namespace WPF.JoshSmith.ServiceProviders.UI
             get { return lvList; }
             set
             {
+                if (value == lvList)
+                    return; // the same list again keeps the row pressed on it
                 if (lvList != null)
                 {
                     lvList.PreviewMouseLeftButtonDown -= List_PreviewMouseLeftButtonDown;
