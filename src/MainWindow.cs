@@ -645,6 +645,7 @@ namespace BriroFen
                     c = cc;
             RuleSpec rs = new RuleSpec {
                 cController = cGlobalController,
+                bGlobalMute = tbGlobalMute.IsChecked == true,
                 mMove = m,
                 sRuleName = (string) joRule.SelectToken("Name"),
                 miMidiInterface = miGlobalMidiInterface,
@@ -959,6 +960,7 @@ namespace BriroFen
         {
             RuleSpecCollection.Insert(0, new RuleSpec {
                 cController = cGlobalController,
+                bGlobalMute = tbGlobalMute.IsChecked == true,
                 sRuleName = "(new rule)",
                 miMidiInInterface = GetDefaultMidiInInterface(),
                 iMidiInChannel = 1,
@@ -967,6 +969,7 @@ namespace BriroFen
             });
             foreach (var r in RuleSpecCollection) r.unsubscribeMotion();
             foreach (var r in RuleSpecCollection) r.subscribeMotion();
+            HonourSolos();
         }
 
         private void duperule_Click(object sender, RoutedEventArgs e)
@@ -1566,6 +1569,10 @@ namespace BriroFen
                         // way, so EnableSaveButton sees no difference and Save starts disabled.
                         joPresetCollection.SelectToken("$.Presets[?(@.Name == '" + sSelectedPresetName + "')]")
                             .Replace(GetCurrentPresetJSON(sSelectedPresetName));
+                        joLoadedPreset = GetCurrentPresetJSON(sSelectedPresetName);
+                    }
+                    else { // an unchanged preset is recorded as the chosen one all the same
+                        sSelectedPresetName = (string) cb.SelectedItem;
                         joLoadedPreset = GetCurrentPresetJSON(sSelectedPresetName);
                     }
 

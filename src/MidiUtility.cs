@@ -139,10 +139,10 @@ namespace BriroFen {
             // too soon, and those return 12.
             if ((lMilliSecsNow - lMilliSecsLastSend) >= lMilliSecsBetweenSends)
             {
-                // For CC 1 to 32 a 14-bit value goes out as two messages, the high 7 bits on ccnum
+                // For CC 1 to 31 a 14-bit value goes out as two messages, the high 7 bits on ccnum
                 // and the low 7 bits on ccnum+32. For example, 1000 sends 7 then 104. Only the
                 // second send's result is returned.
-                if (bHiRes && ccnum >= 1 && ccnum <= 32)
+                if (bHiRes && ccnum >= 1 && ccnum <= 31)
                 {
                     byte iStatusByte = (byte)(0xB0 + channel); // zero-based MIDI channel
                     int iShortMsgMSB = ((ushort)value >> 7) << 16;
@@ -345,7 +345,7 @@ namespace BriroFen {
                 // system messages 0xF0 and up raise no event.
                 if (iCommandAndChannel < 0xF0) {
                     int iChannel = iCommandAndChannel & 15;
-                    MidiOtherEvent?.Invoke(this, new MidiOtherEventArgs(iCommandAndChannel, iChannel, (int)param1));
+                    MidiOtherEvent?.Invoke(this, new MidiOtherEventArgs(iCommandAndChannel & 0xF0, iChannel, (int)param1)); // the command without its channel bits
                 }
             }
         }

@@ -52,6 +52,10 @@ namespace BriroFen.Tests
             var eLow = (MidiCCEventArgs)lEvents[1];
             Assert.Equal((1, 7), (eHigh.CC, eHigh.Value));
             Assert.Equal((33, 104), (eLow.CC, eLow.Value));
+            // CC 32 is itself a low half, so it goes out alone, not paired with CC 64
+            moOut.outCC(0, 32, 100);
+            var e32 = (MidiCCEventArgs)Assert.Single(lEvents.GetRange(2, lEvents.Count - 2));
+            Assert.Equal((32, 100), (e32.CC, e32.Value));
         }
 
         [Fact]
@@ -81,7 +85,7 @@ namespace BriroFen.Tests
             var eBend = (MidiOtherEventArgs)lEvents[0];
             var eTouch = (MidiOtherEventArgs)lEvents[1];
             Assert.Equal((0xE0, 0, 0x4000E0), (eBend.Command, eBend.Channel, eBend.ShortMessage));
-            Assert.Equal((0xD1, 1, 0x32D1), (eTouch.Command, eTouch.Channel, eTouch.ShortMessage));
+            Assert.Equal((0xD0, 1, 0x32D1), (eTouch.Command, eTouch.Channel, eTouch.ShortMessage));
         }
 
         [Fact]

@@ -403,7 +403,7 @@ namespace BriroFen.rules
                 return;
             byte bChannel = (byte)(iMidiChannel - 1);
             int iCC = iMidiCCNum;
-            bool bHiRes = b14Bit && iCC >= 1 && iCC <= 32;
+            bool bHiRes = b14Bit && iCC >= 1 && iCC <= 31;
             int iValue;
             if (iCC >= 0)
                 iValue = (int)Math.Round(dOut * (bHiRes ? 16383 : 127));
