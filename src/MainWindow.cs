@@ -1472,11 +1472,22 @@ namespace BriroFen
             if (myCbPre.Name != "cbPresets") return;
             if (myCbPre.IsEditable) {
                 if (myCbPre.Text != sSelectedPresetName) {
+                    var sOldName = sSelectedPresetName;
                     var newtrimmed = UniquePresetName(myCbPre.Text);
                     joPresetCollection.SelectToken("$.Presets[?(@.Name == '" + sSelectedPresetName + "')]")["Name"]
                         = newtrimmed;
                     joLoadedPreset = (JObject) joPresetCollection.SelectToken(
                         "$.Presets[?(@.Name == '" + newtrimmed + "')]");
+                    foreach (var pm in PresetMappingCollection)
+                        if (pm.sName != null && pm.sName.Equals(sOldName))
+                            pm.sName = newtrimmed;
+                    try {
+                        Settings.Default.sPresetMappingCollection =
+                            JsonConvert.SerializeObject(PresetMappingCollection);
+                        Settings.Default.Save();
+                    }
+                    catch {
+                    }
                     updatePresetList();
                     myCbPre.SelectedItem = newtrimmed;
                     sSelectedPresetName = newtrimmed;
@@ -1891,8 +1902,8 @@ namespace BriroFen
                 // A non-zero result means the device failed to start. Each device number is
                 // reported once, until the input selection changes and clears dWarnedReMidiOpen.
                 if (mii.StartOrStopIfSubscribedOrNot() != 0) {
-                    if (!sNotStarted.Equals("")) sNotStarted += ", ";
                     if (!dWarnedReMidiOpen.ContainsKey(mii.iDeviceNum)) {
+                        if (!sNotStarted.Equals("")) sNotStarted += ", ";
                         sNotStarted += mii.sName;
                         dWarnedReMidiOpen.Add(mii.iDeviceNum, true);
                     }
@@ -1984,7 +1995,8 @@ namespace BriroFen
                         cbPresets.Dispatcher.Invoke(() => { ExecuteAutoMapping(am, e.Velocity); });
 
             var bCCNecessary = false;
-            foreach (var rs in RuleSpecCollection) {
+            // A copy of the list: MIDI arrives on its own thread while the UI thread may change the rules.
+            foreach (var rs in RuleSpecCollection.ToList()) {
                 if (rs.AutoMappingCollection != null)
                     foreach (var am in rs.AutoMappingCollection)
                         if (e.IsOn && am.bIsKS && am.iCCorKeyNum == e.Note)
@@ -2023,7 +2035,7 @@ namespace BriroFen
                     cbPresets.Dispatcher.Invoke(() => { ExecuteAutoMapping(am, e.Value); });
 
             var bCCNecessary = false;
-            foreach (var rs in RuleSpecCollection) {
+            foreach (var rs in RuleSpecCollection.ToList()) {
                 if (rs.AutoMappingCollection != null)
                     foreach (var am in rs.AutoMappingCollection)
                         if (!am.bIsKS && am.iCCorKeyNum == e.CC)
@@ -2076,7 +2088,7 @@ namespace BriroFen
 
             // Thru messages leave on the output channel, not the channel they arrived on.
             if (iThru == 1)
-                miGlobalMidiInterface.outShort((e.ShortMessage & 0xFFF0)
+                miGlobalMidiInterface.outShort((e.ShortMessage & 0xFFFFF0)
                                                + ((iGlobalMidiChannel - 1) & 0x000f));
             else if (iThru == 2) {
                 // In mode 2, rules with iMidiCCNum -3 or -2 hold back incoming pitch bend, and a
@@ -2085,7 +2097,7 @@ namespace BriroFen
                 // bits cleared.
                 var bPitchbend = false;
                 var bAftertouch = false;
-                foreach (var rs in RuleSpecCollection) {
+                foreach (var rs in RuleSpecCollection.ToList()) {
                     if (rs.iMidiCCNum == -4)
                         bAftertouch = true;
                     else if (rs.iMidiCCNum == -3 || rs.iMidiCCNum == -2) bPitchbend = true;
@@ -2096,7 +2108,7 @@ namespace BriroFen
                 if (e.Command == 208 && bAftertouch) // see Midi spec
                     return;
 
-                miGlobalMidiInterface.outShort((e.ShortMessage & 0xFFF0)
+                miGlobalMidiInterface.outShort((e.ShortMessage & 0xFFFFF0)
                                                + ((iGlobalMidiChannel - 1) & 0x000f));
             }
         }

@@ -19,7 +19,7 @@ namespace BriroFen {
             int iNote;
             string s;
             int iOctave = 0;
-            int iChars = 0;
+            int iChars = 1;
             if (sNoteName == null)
                 return -1;
             try

@@ -212,7 +212,7 @@ namespace BriroFen.automation
         {
             return false;
         }
-        public bool ShouldSerializesControlDisplayName()
+        public bool ShouldSerializesDisplayControlName()
         {
             return false;
         }

@@ -171,11 +171,15 @@ namespace BriroFen.gui
             foreach (PresetMapping pm in parentWindow.PresetMappingCollection)
             {
                 pm.bIsMidiLearning = false;
-                if (parentWindow.miGlobalMidiInInterface != null)
+            }
+            // Leave every device the constructor listened on, with or without mappings.
+            foreach (MidiInInterface theMidiIn in MainWindow.MidiInInterfaceCollection)
+            {
+                if (theMidiIn.iDeviceNum >= 0)
                 {
-                    parentWindow.miGlobalMidiInInterface.MidiNoteEvent -= HandleMidiNoteEvent;
-                    parentWindow.miGlobalMidiInInterface.MidiProgChgEvent -= HandleMidiProgChgEvent;
-                    parentWindow.miGlobalMidiInInterface.StartOrStopIfSubscribedOrNot();
+                    theMidiIn.MidiNoteEvent -= HandleMidiNoteEvent;
+                    theMidiIn.MidiProgChgEvent -= HandleMidiProgChgEvent;
+                    theMidiIn.StartOrStopIfSubscribedOrNot();
                 }
             }
         }
