@@ -56,10 +56,10 @@ namespace BriroFen.gui
                         // Rules whose saved move description matches no move fall back to the
                         // first move. If several moves match, the last one wins.
                         Controller.Move move = pWin.cGlobalController.mMoves[0];
-                        string musicCue = (string)jR.SelectToken("Move");
+                        string sMove = (string)jR.SelectToken("Move");
                         foreach (Controller.Move m in pWin.cGlobalController.mMoves)
                         {
-                            if (m.sDesc == musicCue)
+                            if (m.sDesc == sMove)
                             {
                                 move = m;
                             }
