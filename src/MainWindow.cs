@@ -1618,7 +1618,7 @@ namespace BriroFen
         private void importpreset_Click(object sender, RoutedEventArgs e)
         {
             JObject j;
-            string iu;
+            string sUniqueName;
             try {
                 j = JObject.Parse(Clipboard.GetText());
             }
@@ -1669,12 +1669,12 @@ namespace BriroFen
 
             // The imported name is made unique before it is added. Selecting it next triggers a
             // load through cbPresets_SelectionChanged.
-            iu = UniquePresetName(j["Name"].ToString());
-            j["Name"] = iu;
+            sUniqueName = UniquePresetName(j["Name"].ToString());
+            j["Name"] = sUniqueName;
             ((JArray) joPresetCollection["Presets"]).Add(j);
             updatePresetList();
-            cbPresets.SelectedItem = iu;
-            sSelectedPresetName = iu;
+            cbPresets.SelectedItem = sUniqueName;
+            sSelectedPresetName = sUniqueName;
         }
 
         /// <summary>
