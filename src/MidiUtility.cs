@@ -97,8 +97,8 @@ namespace BriroFen {
         public MidiTools.MidiOutCaps mocCaps { get; set; }
         public int iDeviceNum { get; set; }
         public long iHandle { get; set; } = -1;
-        private double lMilliSecsBetweenSends = -1;
-        private double lMilliSecsLastSend = 0;
+        private long lMilliSecsBetweenSends = -1;
+        private long lMilliSecsLastSend = 0;
         public string sName { get { return mocCaps.szPname; } }
 
         public int Open() {
