@@ -201,7 +201,7 @@ namespace BriroFen
 		{
 			// if our frame rate is non-zero, show in our control panel
 			if (e.msState.fFrameRate > 0f)
-				txtFrameRate.Text = "Framerate (fps): " + string.Format("{0000:F1}", e.msState.fFrameRate);
+				txtFrameRate.Text = "Framerate (fps): " + string.Format("{0:F1}", e.msState.fFrameRate);
 			else
 				txtFrameRate.Text = "Framerate (fps): ---";
 

@@ -688,8 +688,8 @@ namespace BriroFen
             }
             catch {
                 rs.bRestOnOutOfRange = false;
-                rs.bRestOnRuleMuted = (bool) rs.bRestOnNoHands;
-                rs.bRestOnConditionsNotMet = (bool) rs.bRestOnNoHands;
+                rs.bRestOnRuleMuted = rs.bRestOnNoHands;
+                rs.bRestOnConditionsNotMet = rs.bRestOnNoHands;
             }
 
             try {
@@ -1259,7 +1259,7 @@ namespace BriroFen
         {
             StringBuilder jsonBld = new StringBuilder();
 
-            using (JsonWriter w = new JsonTextWriter(new StringWriter((jsonBld)))) {
+            using (JsonWriter w = new JsonTextWriter(new StringWriter(jsonBld))) {
                 w.Formatting = Newtonsoft.Json.Formatting.Indented;
                 w.WriteStartObject();
                 w.WritePropertyName("Name");
@@ -2136,7 +2136,7 @@ namespace BriroFen
             // thumb.
             if (sender is RangeSlider) {
                 var rsl = (RangeSlider) sender;
-                var frac = e.GetPosition((IInputElement) sender).X / ((RangeSlider) sender).ActualWidth;
+                var frac = e.GetPosition((IInputElement) sender).X / rsl.ActualWidth;
                 if (Math.Abs(frac - rsl.LowerValue) < Math.Abs(frac - rsl.UpperValue)) {
                     bIsMin = true;
                     puAuto.HorizontalOffset = -90;
@@ -2167,7 +2167,7 @@ namespace BriroFen
                     sCCorKeyName = "----",
                     iCCorKeyNum = -1,
                     bIsMin = bIsMin,
-                    sControlName = (sender as Control) is RangeSlider ? (string) ((Control) sender).Tag : ((Control)sender).Name,
+                    sControlName = sender is RangeSlider ? (string) ((Control) sender).Tag : ((Control)sender).Name,
                     cControl = (Control) sender
                 };
                 amColl.Add(amCurrentAutoMapping);

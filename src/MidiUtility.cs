@@ -227,9 +227,8 @@ namespace BriroFen {
             long lMilliSecsNow = DateTime.Now.Ticks / 10000;
             if ((lMilliSecsNow - lMilliSecsLastSend) >= lMilliSecsBetweenSends)
             {
-                int iShortMsg = iShort;
                 lMilliSecsLastSend = lMilliSecsNow;
-                return midiOutShortMsg(iHandle, iShortMsg);
+                return midiOutShortMsg(iHandle, iShort);
             }
             return 12; // throttled
         }
@@ -322,7 +321,7 @@ namespace BriroFen {
                     int iNote = ((int)param1 & 0xFF00) >> 8;
                     int iVelocity = ((int)param1 & 0xFF0000) >> 16;
                     // A note-on with velocity 0 is reported with IsOn true and Velocity 0.
-                    MidiNoteEvent?.Invoke(this, new MidiNoteEventArgs(iNote, iChannel, iVelocity, (iCommandAndChannel >= 0x90) ? true : false)); // 0x9n is note on, 0x8n is note off
+                    MidiNoteEvent?.Invoke(this, new MidiNoteEventArgs(iNote, iChannel, iVelocity, iCommandAndChannel >= 0x90)); // 0x9n is note on, 0x8n is note off
                     return;
                 }
                 if (iCommandAndChannel >= 0xC0 && iCommandAndChannel <= 0xCF) {
