@@ -129,12 +129,12 @@ namespace BriroFen.rules
                 if (pvtMove != null)
                 {
                     Controller.Motions motionToFind = pvtMove.mMotion;
-                    int al;
-                    for (al = 0; al < pvtController.mMoves.Length; al++)
+                    int i;
+                    for (i = 0; i < pvtController.mMoves.Length; i++)
                     {
-                        if (pvtController.mMoves[al].mMotion == motionToFind)
+                        if (pvtController.mMoves[i].mMotion == motionToFind)
                         {
-                            mMove = pvtController.mMoves[al];
+                            mMove = pvtController.mMoves[i];
                             break;
                         }
                         // Each non-matching step resets to the first move, so the result is the
