@@ -427,20 +427,20 @@ namespace BriroFen
             // every real input.
             var devCapsIn = new MidiTools.MidiInCaps();
             devCapsIn.szPname = "- None -";
-            MidiInInterface mii0 = new MidiInInterface {
+            MidiInInterface miiNone = new MidiInInterface {
                 micCaps = devCapsIn,
                 iDeviceNum = -1,
                 iHandle = -1
             };
             devCapsIn.szPname = "- Omni/All -";
-            MidiInInterface mii00 = new MidiInInterface {
+            MidiInInterface miiOmni = new MidiInInterface {
                 micCaps = devCapsIn,
                 iDeviceNum = -2,
                 iHandle = -1
             };
-            MidiInInterface foundMii = mii0;
+            MidiInInterface foundMii = miiNone;
             MidiInInterfaceCollection.Clear();
-            MidiInInterfaceCollection.Add(mii0);
+            MidiInInterfaceCollection.Add(miiNone);
             numDevs = MidiTools.midiInGetNumDevs();
             var devCapsOut = new MidiTools.MidiInCaps();
 
@@ -459,9 +459,9 @@ namespace BriroFen
             // Omni is offered only when at least one real input exists, and it is always the last
             // entry.
             if (numDevs > 0) {
-                MidiInInterfaceCollection.Add(mii00);
-                if (mii00.sName == Settings.Default.sGlobalMidiInInterfaceName)
-                    foundMii = mii00;
+                MidiInInterfaceCollection.Add(miiOmni);
+                if (miiOmni.sName == Settings.Default.sGlobalMidiInInterfaceName)
+                    foundMii = miiOmni;
             }
 
             // Assigning through the property subscribes to the chosen input and persists its name.
